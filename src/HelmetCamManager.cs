@@ -507,6 +507,8 @@ namespace TruckHelmetCams
                 {
                     _cycleTimer = 0f;
                     CyclePlayer(1, players.Count);
+                    // As for a key press, a static burst comes before the new channel's first live frame.
+                    if (_staticTimer > 0f) return;
                 }
             }
 
