@@ -13,13 +13,6 @@ namespace UnityEngine
         }
 
         public static Vector2 zero => new(0f, 0f);
-        public static Vector2 one => new(1f, 1f);
-
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => a * d;
-        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => (a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) < 9.99999944E-11f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public override bool Equals(object o) => o is Vector2 v && x == v.x && y == v.y;
@@ -35,7 +28,6 @@ namespace UnityEngine
             this.x = x; this.y = y; this.z = z;
         }
 
-        public Vector3(float x, float y) : this(x, y, 0f) { }
 
         public static Vector3 zero => new(0f, 0f, 0f);
         public static Vector3 one => new(1f, 1f, 1f);
@@ -53,7 +45,6 @@ namespace UnityEngine
             get { float m = magnitude; return m > 1E-05f ? this / m : zero; }
         }
 
-        public void Normalize() => this = normalized;
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -71,7 +62,6 @@ namespace UnityEngine
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector3 Min(Vector3 a, Vector3 b) => new(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
     }
@@ -174,10 +164,7 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new(1f, 1f, 1f);
-        public static Color black => new(0f, 0f, 0f);
         public static Color gray => new(0.5f, 0.5f, 0.5f);
-        public static Color red => new(1f, 0f, 0f);
-        public static Color clear => new(0f, 0f, 0f, 0f);
 
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -186,8 +173,6 @@ namespace UnityEngine
         }
 
         public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
-        public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-        public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
     }
 
     public struct Rect
@@ -230,23 +215,18 @@ namespace UnityEngine
         public const float PI = 3.14159274f, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
 
         public static float Abs(float f) => System.Math.Abs(f);
-        public static int Abs(int i) => System.Math.Abs(i);
         public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
-        public static int Max(int a, int b) => a > b ? a : b;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int FloorToInt(float f) => (int)System.MathF.Floor(f);
-        public static int RoundToInt(float f) => (int)System.MathF.Round(f);
         public static float Sqrt(float f) => System.MathF.Sqrt(f);
         public static float Sin(float f) => System.MathF.Sin(f);
         public static float Cos(float f) => System.MathF.Cos(f);
         public static float Atan2(float y, float x) => System.MathF.Atan2(y, x);
         public static float Asin(float f) => System.MathF.Asin(f);
-        public static bool Approximately(float a, float b) => Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), float.Epsilon * 8f);
         public static float Repeat(float t, float length) => Clamp(t - System.MathF.Floor(t / length) * length, 0f, length);
 
         public static float DeltaAngle(float current, float target)
@@ -282,6 +262,5 @@ namespace UnityEngine
         public static void InitState(int seed) => _rng = new System.Random(seed);
         public static float value => (float)_rng.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * value;
-        public static int Range(int min, int maxExclusive) => _rng.Next(min, maxExclusive);
     }
 }

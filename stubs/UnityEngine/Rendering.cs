@@ -67,13 +67,11 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
         private Material[] _materials = new Material[0];
-        [NonSerialized] private Material _instance;
 
         public bool enabled { get; set; } = true;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
@@ -87,17 +85,6 @@ namespace UnityEngine
                 if (_materials.Length == 0) _materials = new Material[1];
                 _materials[0] = value;
             }
-        }
-
-        // As in Unity, the first read makes a copy of the shared material owned by this renderer.
-        public Material material
-        {
-            get
-            {
-                if (_instance == null || _instance != sharedMaterial) sharedMaterial = _instance = new Material(sharedMaterial);
-                return _instance;
-            }
-            set => sharedMaterial = value;
         }
     }
 
@@ -143,19 +130,10 @@ namespace UnityEngine
             if (HasProperty("_Color")) SetColor("_Color", Color.white);
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            _properties = new Dictionary<string, object>(source._properties);
-            _keywords = new HashSet<string>(source._keywords);
-        }
-
         public bool HasProperty(string name) => shader != null && shader.properties.Contains(name);
         public void SetColor(string name, Color value) => _properties[name] = value;
         public Color GetColor(string name) => Get<Color>(name);
         public void SetFloat(string name, float value) => _properties[name] = value;
-        public float GetFloat(string name) => Get<float>(name);
         public void SetTexture(string name, Texture value) => _properties[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name);
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
@@ -194,10 +172,6 @@ namespace UnityEngine
 
         public Color[] GetPixels() => (Color[])_pixels.Clone();
 
-        public Color GetPixel(int x, int y) => _pixels[Wrap(y, height) * width + Wrap(x, width)];
-
-        private int Wrap(int v, int n) => wrapMode == TextureWrapMode.Repeat ? (v % n + n) % n : Mathf.Clamp(v, 0, n - 1);
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -224,8 +198,6 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        [NonSerialized] private bool _created;
-
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
 
@@ -237,9 +209,8 @@ namespace UnityEngine
             this.format = format;
         }
 
-        public bool Create() => _created = true;
-        public void Release() => _created = false;
-        public bool IsCreated() => _created;
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public class Light : Behaviour
