@@ -77,7 +77,7 @@ void Frames(int count, params KeyCode[] pressed)
 stats.RunStartStats();
 Show("run start");
 shop.GetAllItemsFromStatsManager();
-Console.WriteLine($"== shop visit: {string.Join(", ", shop.potentialItemUpgrades.ConvertAll(i => i.itemName))}");
+Console.WriteLine($"== shop visit: {shop.potentialItemUpgrades.Count} upgrade(s) offered {string.Join(", ", shop.potentialItemUpgrades.ConvertAll(i => i.itemName))}");
 SemiFunc.OnLevelGenDone();
 // The player stands in front of the monitor, looking at it.
 mainCamera.transform.SetPositionAndRotation(new Vector3(-1.95f, -0.17f, 0.6f), Quaternion.identity);

@@ -54,13 +54,14 @@ namespace TruckHelmetCams.Tests
             using var w = new World();
             w.Level();
             Plugin.OffsetX.Value = 1f;
-            Plugin.RotY.Value = 90f;
-            Plugin.MonitorScale.Value = 1.5f;
             Assert.Equal(1f, w.Monitor.transform.localPosition.x);
+            Plugin.RotY.Value = 90f;
             Assert.Equal(90f, w.Monitor.transform.localRotation.eulerAngles.y, 3);
+            Plugin.MonitorScale.Value = 1.5f;
             Assert.Equal(Vector3.one * 1.5f, w.Monitor.transform.localScale);
 
             Plugin.ResolutionWidth.Value = 640;
+            Assert.Equal(640, ((RenderTexture)w.ScreenMaterial.mainTexture).width);
             Plugin.PixelatedScreen.Value = false;
             var texture = (RenderTexture)w.ScreenMaterial.mainTexture;
             Assert.Equal((640, FilterMode.Bilinear), (texture.width, texture.filterMode));
@@ -119,6 +120,8 @@ namespace TruckHelmetCams.Tests
             w.Consume(w.Local);
             Assert.Equal(2, HelmetCamShopUpgrade.GetPlayerLevel(w.Local));
             Assert.Equal(0, HelmetCamShopUpgrade.GetPlayerLevel(w.Teammate));
+            w.Consume(w.Local, team: true);
+            Assert.Equal((3, 1), (HelmetCamShopUpgrade.GetPlayerLevel(w.Local), HelmetCamShopUpgrade.GetPlayerLevel(w.Teammate)));
         }
 
         [Fact]
@@ -139,6 +142,9 @@ namespace TruckHelmetCams.Tests
             Assert.True(w.Monitor.transform.Find("RecLabel").GetComponent<TMPro.TextMeshPro>().enabled);
             // Level 1 scales the feed: 74° field of view and a 30 m draw distance.
             Assert.Equal((74f, 30f), (w.Renders[^1].fov, w.Renders[^1].far));
+            w.Consume(w.Local);
+            w.Frames(2);
+            Assert.Equal((79f, 45f), (w.Renders[^1].fov, w.Renders[^1].far));
         }
 
         [Fact]
@@ -148,8 +154,9 @@ namespace TruckHelmetCams.Tests
             w.Level();
             w.Consume(w.Local);
             HelmetCamShopUpgrade.Upgrade.AddLevel(w.Teammate, 1);
+            w.AddPlayer("Third", new Vector3(8f, 0f, 6f));
             w.Frames(5, KeyCode.RightBracket);
-            Assert.Equal("CAM 2/2 Teammate [L1]", w.Label);
+            Assert.Equal("CAM 2/3 Teammate [L1]", w.Label);
         }
 
         [Fact]
@@ -203,6 +210,7 @@ namespace TruckHelmetCams.Tests
 
             Plugin.ShowHeadCamProp.Value = true;
             w.Frames(1);
+            Assert.True(prop.activeSelf);
             w.Director.PlayerList.Remove(w.Teammate);
             w.Frames(1);
             Assert.True(prop == null);
