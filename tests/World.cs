@@ -34,10 +34,7 @@ namespace TruckHelmetCams.Tests
 
         public World(Type anchor = null, bool runStart = true)
         {
-            foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>())
-            {
-                if (go != null && go.transform.parent == null) UnityEngine.Object.DestroyImmediate(go);
-            }
+            DestroyScene();
             typeof(HelmetCamShopUpgrade).GetField("_registered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             SemiFunc.InLobby = SemiFunc.InArena = SemiFunc.Multiplayer = false;
             SemiFunc.RunCurrency = 0;
@@ -132,11 +129,16 @@ namespace TruckHelmetCams.Tests
         public void Dispose()
         {
             Camera.onPostRender -= OnRender;
+            DestroyScene();
+            Console.SetOut(_console);
+        }
+
+        private static void DestroyScene()
+        {
             foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>())
             {
                 if (go != null && go.transform.parent == null) UnityEngine.Object.DestroyImmediate(go);
             }
-            Console.SetOut(_console);
         }
 
         private string Text(string child)
