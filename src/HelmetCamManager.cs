@@ -6,6 +6,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
+using REPOLib;
 using REPOLib.Modules;
 using UnityEngine;
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using UnityEngine;
 
 namespace TruckHelmetCams
 {
@@ -52,9 +53,9 @@ namespace TruckHelmetCams
             int level = HelmetCamShopUpgrade.GetPlayerLevel(player);
             if (Plugin.UnlockModeConfig.Value == UnlockMode.TeamShare)
             {
-                foreach (PlayerAvatar p in players) level = System.Math.Max(level, HelmetCamShopUpgrade.GetPlayerLevel(p));
+                foreach (PlayerAvatar p in players) level = Mathf.Max(level, HelmetCamShopUpgrade.GetPlayerLevel(p));
             }
-            return System.Math.Clamp(level, 0, MaxLevel);
+            return Mathf.Clamp(level, 0, MaxLevel);
         }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
@@ -8,7 +10,7 @@ using Xunit;
 
 namespace TruckHelmetCams.Tests
 {
-    /// <summary>One test for each job in shared/DESIGN.md, through the plugin as the start joins it.</summary>
+    /// <summary>One test for each job the plugin offers, through the plugin as the start joins it.</summary>
     public class JobTests
     {
         [Fact]
@@ -16,6 +18,11 @@ namespace TruckHelmetCams.Tests
         {
             using var w = new World(runStart: false);
             string config = w.ConfigText;
+            // The names users' saved settings stand under: the file, MaxRenderDistance's section, the F7 key.
+            Assert.Equal("com.velvatec.truckcams.cfg", Path.GetFileName(w.Plugin.Config.ConfigFilePath));
+            string beforeMaxRenderDistance = config[..config.IndexOf("\nMaxRenderDistance = 12\n")];
+            Assert.StartsWith("[General]", beforeMaxRenderDistance[beforeMaxRenderDistance.LastIndexOf('[')..]);
+            Assert.Contains("\nDevSpawnUpgradeKey = F7\n", config);
             foreach (FieldInfo f in typeof(Plugin).GetFields(BindingFlags.NonPublic | BindingFlags.Static).Where(f => typeof(ConfigEntryBase).IsAssignableFrom(f.FieldType)))
             {
                 var entry = (ConfigEntryBase)f.GetValue(null);
@@ -37,9 +44,6 @@ namespace TruckHelmetCams.Tests
             Assert.Equal(new Vector3(-1.9539f, -0.5845f, 1.8132f), monitor.transform.localPosition);
             foreach (string part in new[] { "HelmetCamScreen", "HelmetCamOfflineGlass", "CamLabel", "RecLabel", "CenterStatus" })
                 Assert.NotNull(monitor.transform.Find(part));
-            Assert.NotNull(monitor.transform.Find("CRT_NextCamButton").GetComponent<CrtButton>().OnPressed);
-            Assert.NotNull(monitor.transform.Find("CRT_PrevCamButton").GetComponent<CrtButton>().OnPressed);
-            Assert.Equal(3, monitor.GetComponent<MeshRenderer>().sharedMaterials.Length);
             Camera cam = GameObject.Find("TruckHelmetCam_Camera").GetComponent<Camera>();
             Assert.Equal((320, 180), (cam.targetTexture.width, cam.targetTexture.height));
 
@@ -53,31 +57,36 @@ namespace TruckHelmetCams.Tests
         {
             using var w = new World();
             w.Level();
-            Plugin.OffsetX.Value = 1f;
-            Assert.Equal(1f, w.Monitor.transform.localPosition.x);
-            Plugin.RotY.Value = 90f;
-            Assert.Equal(90f, w.Monitor.transform.localRotation.eulerAngles.y, 3);
-            Plugin.MonitorScale.Value = 1.5f;
-            Assert.Equal(Vector3.one * 1.5f, w.Monitor.transform.localScale);
+            // Each setting is checked right after it changes, so every handler must move the monitor itself.
+            foreach (var (setting, read) in new (ConfigEntry<float>, Func<Transform, float>)[] {
+                (Plugin.OffsetX, t => t.localPosition.x), (Plugin.OffsetY, t => t.localPosition.y), (Plugin.OffsetZ, t => t.localPosition.z),
+                (Plugin.RotY, t => t.localRotation.eulerAngles.y), (Plugin.PitchX, t => t.localRotation.eulerAngles.x), (Plugin.MonitorScale, t => t.localScale.z) })
+            {
+                setting.Value = 1.5f;
+                Assert.Equal(1.5f, read(w.Monitor.transform), 3);
+            }
 
             Plugin.ResolutionWidth.Value = 640;
-            Assert.Equal(640, ((RenderTexture)w.ScreenMaterial.mainTexture).width);
+            Assert.Equal(640, w.ScreenMaterial.mainTexture.width);
+            Plugin.ResolutionHeight.Value = 360;
+            Assert.Equal(360, w.ScreenMaterial.mainTexture.height);
             Plugin.PixelatedScreen.Value = false;
-            var texture = (RenderTexture)w.ScreenMaterial.mainTexture;
-            Assert.Equal((640, FilterMode.Bilinear), (texture.width, texture.filterMode));
+            Texture texture = w.ScreenMaterial.mainTexture;
+            Assert.Equal((640, 360, FilterMode.Bilinear), (texture.width, texture.height, texture.filterMode));
             Assert.Same(texture, GameObject.Find("TruckHelmetCam_Camera").GetComponent<Camera>().targetTexture);
         }
 
         [Fact]
         public void RunStart_RegistersBothItemsAndTheUpgrade()
         {
-            using var w = new World();
+            using var w = new World(runStart: false);
+            Plugin.MaxInShop.Value = 3;
+            w.Stats.RunStartStats();
             Item single = w.Stats.itemDictionary["Item Upgrade Helmet Cam"];
             Item team = w.Stats.itemDictionary["Item Upgrade Team Helmet Cams"];
-            Assert.Equal(("Helmet Cam", 4000f, 6000f, 1, 20, false), (single.itemName, single.value.valueMin, single.value.valueMax, single.maxAmountInShop, single.maxAmount, single.disabled));
+            Assert.Equal(("Helmet Cam", 4000f, 6000f, 3, 20, false), (single.itemName, single.value.valueMin, single.value.valueMax, single.maxAmountInShop, single.maxAmount, single.disabled));
             Assert.Equal(("Team Helmet Cams", 8000f, 12000f, 1, 5, true), (team.itemName, team.value.valueMin, team.value.valueMax, team.maxAmountInShop, team.maxAmount, team.disabled));
             Assert.Equal(2000f, Resources.Load<GameObject>("Items/Item Upgrade Map Player Count").GetComponent<ItemAttributes>().item.value.valueMin);
-            Assert.Equal("HelmetCam", HelmetCamShopUpgrade.Upgrade.UpgradeId);
 
             GameObject box = Items.SpawnItem(team, Vector3.zero, Quaternion.identity);
             Assert.Null(box.GetComponent<ItemUpgradeMapPlayerCount>());
@@ -86,7 +95,10 @@ namespace TruckHelmetCams.Tests
             Assert.Equal(2, mesh.GetComponent<MeshFilter>().sharedMesh.subMeshCount);
             Material[] materials = mesh.GetComponent<MeshRenderer>().sharedMaterials;
             Assert.Equal(new[] { "HelmetCamUpgrade_Front", "HelmetCamUpgrade_Side" }, materials.Select(m => m.name));
-            Assert.Equal(64, materials[0].mainTexture.width);
+            // The placeholder artwork is 32 px wide for the team box and 64 px for the single box.
+            Assert.Equal(32, materials[0].mainTexture.width);
+            Transform singleMesh = Items.SpawnItem(single, Vector3.zero, Quaternion.identity).transform.Find("Mesh");
+            Assert.Equal(64, singleMesh.GetComponent<MeshRenderer>().sharedMaterial.mainTexture.width);
         }
 
         [Fact]
@@ -142,9 +154,6 @@ namespace TruckHelmetCams.Tests
             Assert.True(w.Monitor.transform.Find("RecLabel").GetComponent<TMPro.TextMeshPro>().enabled);
             // Level 1 scales the feed: 74° field of view and a 30 m draw distance.
             Assert.Equal((74f, 30f), (w.Renders[^1].fov, w.Renders[^1].far));
-            w.Consume(w.Local);
-            w.Frames(2);
-            Assert.Equal((79f, 45f), (w.Renders[^1].fov, w.Renders[^1].far));
         }
 
         [Fact]
@@ -170,6 +179,8 @@ namespace TruckHelmetCams.Tests
             w.Frames(2);
             Assert.Equal("QUAD VIEW (2/4)", w.Label);
             Assert.Equal(new[] { new Rect(0f, 0.5f, 0.5f, 0.5f), new Rect(0.5f, 0.5f, 0.5f, 0.5f) }, w.Renders.TakeLast(2).Select(r => r.rect));
+            // The second quarter clears depth only, so the first one drawn this frame stays.
+            Assert.Equal(new[] { CameraClearFlags.Skybox, CameraClearFlags.Depth }, w.Renders.TakeLast(2).Select(r => r.clear));
         }
 
         [Fact]

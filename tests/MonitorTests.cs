@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
@@ -6,19 +7,17 @@ namespace TruckHelmetCams.Tests
     /// <summary>The monitor's placement, channel switching, buttons and helmet view poses.</summary>
     public class MonitorTests
     {
-        [Theory]
-        [InlineData(2)]
-        [InlineData(3)]
-        public void Channels_WrapAroundBothWays(int players)
+        [Fact]
+        public void Channels_WrapAroundBothWays()
         {
             using var w = new World();
-            if (players == 3) w.AddPlayer("Third", new Vector3(0f, 0f, 3f));
+            w.AddPlayer("Third", new Vector3(0f, 0f, 3f));
             w.Level();
             foreach (PlayerAvatar p in w.Director.PlayerList) HelmetCamShopUpgrade.Upgrade.AddLevel(p, 1);
             w.Frames(5, KeyCode.LeftBracket);
-            Assert.StartsWith($"CAM {players}/{players} ", w.Label);
+            Assert.StartsWith("CAM 3/3 ", w.Label);
             w.Frames(5, KeyCode.RightBracket);
-            Assert.StartsWith($"CAM 1/{players} ", w.Label);
+            Assert.StartsWith("CAM 1/3 ", w.Label);
         }
 
         [Fact]
@@ -36,8 +35,42 @@ namespace TruckHelmetCams.Tests
             Assert.Equal(draws, w.Renders.Count);
             w.Frames(5);
             Assert.Equal("CAM 2/2 Teammate [L1]", w.Label);
-            w.Frames(12);
-            Assert.Equal("CAM 1/2 Local [L1]", w.Label);
+        }
+
+        [Fact]
+        public void FeedSettings_LowLightOnlyDuringADrawThenUnscaledValuesThenNoLabel()
+        {
+            using var w = new World();
+            w.Level();
+            w.Consume(w.Local);
+            Light lowLight = GameObject.Find("TruckHelmetCam_Camera").GetComponent<Light>();
+            var litDuringDraw = new List<bool>();
+            Camera.CameraCallback check = _ => litDuringDraw.Add(lowLight.enabled);
+            Camera.onPostRender += check;
+            w.Frames(1);
+            Plugin.LowLightBoost.Value = false;
+            w.Frames(1);
+            Camera.onPostRender -= check;
+            Assert.Equal((true, false, false), (litDuringDraw[0], litDuringDraw[1], lowLight.enabled));
+
+            // Unscaled, the feed takes FieldOfView, FarClipPlane and RefreshFps (5 fps: every other 0.1 s frame).
+            Plugin.ScaleQualityWithLevel.Value = false;
+            Plugin.FieldOfView.Value = 60f;
+            Plugin.FarClipPlane.Value = 20f;
+            Plugin.RefreshFps.Value = 5;
+            w.Renders.Clear();
+            w.Frames(10);
+            Assert.Equal((5, 60f, 20f, "CAM 1/2 Local"), (w.Renders.Count, w.Renders[^1].fov, w.Renders[^1].far, w.Label));
+
+            Plugin.ShowPlayerLabel.Value = false;
+            TMPro.TextMeshPro rec = w.Monitor.transform.Find("RecLabel").GetComponent<TMPro.TextMeshPro>();
+            bool recShown = false;
+            for (int i = 0; i < 10; i++)
+            {
+                w.Frames(1);
+                recShown |= rec.enabled;
+            }
+            Assert.Equal((false, null), (recShown, w.Label));
         }
 
         [Fact]

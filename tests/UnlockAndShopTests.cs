@@ -83,13 +83,21 @@ namespace TruckHelmetCams.Tests
         }
 
         [Fact]
-        public void ShopRoll_FullChanceKeepsTheItemOnce()
+        public void ShopRoll_FullChanceKeepsTheItemOnceAndAddsItFirstWhenTheShopLeftItOut()
         {
-            using var w = new World();
+            using var w = new World(runStart: false);
             Plugin.ShopSpawnChance.Value = 100;
+            // As in the game, a vanilla upgrade is listed before the Helmet Cam.
+            Item vanilla = Resources.Load<GameObject>("Items/Item Upgrade Map Player Count").GetComponent<ItemAttributes>().item;
+            w.Stats.itemDictionary[vanilla.name] = vanilla;
+            w.Stats.RunStartStats();
             w.Shop.GetAllItemsFromStatsManager();
-            Assert.Equal("Helmet Cam", w.Shop.potentialItemUpgrades.Single().itemName);
+            Assert.Equal(new[] { "Map Player Count Upgrade", "Helmet Cam" }, w.Shop.potentialItemUpgrades.Select(i => i.itemName));
             Assert.Contains("Shop roll: GUARANTEED 'Helmet Cam' (100%)", w.Log);
+
+            w.Stats.itemDictionary.Remove("Item Upgrade Helmet Cam");
+            w.Shop.GetAllItemsFromStatsManager();
+            Assert.Equal(new[] { "Helmet Cam", "Map Player Count Upgrade" }, w.Shop.potentialItemUpgrades.Select(i => i.itemName));
         }
 
         [Fact]

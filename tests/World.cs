@@ -28,7 +28,7 @@ namespace TruckHelmetCams.Tests
         public readonly Camera MainCamera;
         public readonly PlayerAvatar Local;
         public readonly PlayerAvatar Teammate;
-        public readonly List<(Rect rect, Vector3 pos, Quaternion rot, float fov, float far)> Renders = new();
+        public readonly List<(Rect rect, Vector3 pos, Quaternion rot, float fov, float far, CameraClearFlags clear)> Renders = new();
         private readonly StringWriter _log = new();
         private readonly TextWriter _console = Console.Out;
 
@@ -130,6 +130,7 @@ namespace TruckHelmetCams.Tests
         {
             Camera.onPostRender -= OnRender;
             DestroyScene();
+            Directory.Delete(Paths.ConfigPath, true);
             Console.SetOut(_console);
         }
 
@@ -148,6 +149,6 @@ namespace TruckHelmetCams.Tests
         }
 
         private void OnRender(Camera cam) =>
-            Renders.Add((cam.rect, cam.transform.position, cam.transform.rotation, cam.fieldOfView, cam.farClipPlane));
+            Renders.Add((cam.rect, cam.transform.position, cam.transform.rotation, cam.fieldOfView, cam.farClipPlane, cam.clearFlags));
     }
 }

@@ -24,19 +24,16 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID;
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -98,15 +95,13 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigDefinition definition, object defaultValue, ConfigDescription description)
         {
-            ConfigFile = file;
             Definition = definition;
             DefaultValue = defaultValue;
             Description = description;
         }
 
-        public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public object DefaultValue { get; }
@@ -133,8 +128,8 @@ namespace BepInEx.Configuration
     {
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, defaultValue, description)
+        internal ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description)
+            : base(definition, defaultValue, description)
         {
             _value = defaultValue;
         }
@@ -195,7 +190,7 @@ namespace BepInEx.Configuration
         {
             var def = new ConfigDefinition(section, key);
             if (_entries.TryGetValue(def, out var existing)) return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(this, def, defaultValue, configDescription ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>(def, defaultValue, configDescription ?? new ConfigDescription(""));
             if (_saved.Remove(def, out string saved)) entry.SetSerializedValue(saved);
             _entries[def] = entry;
             Save();

@@ -11,8 +11,8 @@ public static class SemiFunc
     public static bool InLobby, InArena, Multiplayer;
     public static int RunCurrency;
 
-    public enum itemType { drone, orb, cart, item_upgrade, player_upgrade, power_crystal, grenade, melee, healthPack, gun, tracker, mine }
-    public enum itemVolume { small, medium, large, large_wide, large_high, upgrade, healthPack, large_plus }
+    public enum itemType { item_upgrade = 3 }
+    public enum itemVolume { upgrade = 5 }
 
     public static bool RunIsLobby() => InLobby;
     public static bool RunIsArena() => InArena;
@@ -37,9 +37,6 @@ public class GameDirector : MonoBehaviour
 
 public class RunManager : MonoBehaviour
 {
-    public static RunManager instance;
-    private void Awake() { instance = this; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LeaveToMainMenu() { }
 }
@@ -56,9 +53,7 @@ public class StatsManager : MonoBehaviour
 
 public class ShopManager : MonoBehaviour
 {
-    public static ShopManager instance;
     public List<Item> potentialItemUpgrades = new();
-    private void Awake() { instance = this; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetAllItemsFromStatsManager()

@@ -27,7 +27,7 @@ namespace REPOLib.Modules
     {
         public static PlayerUpgrade RegisterUpgrade(string upgradeId, Item item,
             Action<PlayerAvatar, int> startAction, Action<PlayerAvatar, int> upgradeAction) =>
-            new PlayerUpgrade(upgradeId, item, upgradeAction);
+            new PlayerUpgrade(upgradeAction);
     }
 
     public class PlayerUpgrade
@@ -35,15 +35,7 @@ namespace REPOLib.Modules
         private readonly Dictionary<string, int> _levels = new();
         private readonly Action<PlayerAvatar, int> _upgradeAction;
 
-        internal PlayerUpgrade(string upgradeId, Item item, Action<PlayerAvatar, int> upgradeAction)
-        {
-            UpgradeId = upgradeId;
-            Item = item;
-            _upgradeAction = upgradeAction;
-        }
-
-        public string UpgradeId { get; }
-        public Item Item { get; }
+        internal PlayerUpgrade(Action<PlayerAvatar, int> upgradeAction) => _upgradeAction = upgradeAction;
 
         public int GetLevel(PlayerAvatar player) => _levels.GetValueOrDefault(player.steamID);
 

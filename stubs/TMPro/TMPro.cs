@@ -4,14 +4,10 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions
-    {
-        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028
-    }
+    public enum TextAlignmentOptions { TopLeft = 257, TopRight = 260, Center = 514 }
 
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum FontStyles { Bold = 1 }
 
     public class TMP_FontAsset : UnityEngine.Object { }
 

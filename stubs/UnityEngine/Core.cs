@@ -21,7 +21,6 @@ namespace UnityEngine
 
         public virtual string name { get => _name; set => _name = value; }
         public int GetInstanceID() => _id;
-        public override string ToString() => name;
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => _id;
 
@@ -32,7 +31,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, true);
@@ -249,7 +247,6 @@ namespace UnityEngine
         public override string name { get => go.name; set => go.name = value; }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
     }
@@ -272,7 +269,7 @@ namespace UnityEngine
         private Quaternion _localRotation = Quaternion.identity;
         private Vector3 _localScale = Vector3.one;
 
-        public Transform parent { get => parentField; set => SetParent(value, true); }
+        public Transform parent => parentField;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
 
@@ -293,10 +290,8 @@ namespace UnityEngine
             set => _localRotation = parentField == null ? value : Quaternion.Inverse(parentField.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -340,7 +335,6 @@ namespace UnityEngine
             return new Vector3(p.x / _localScale.x, p.y / _localScale.y, p.z / _localScale.z);
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector) - InverseTransformPoint(Vector3.zero);
 
         public bool IsChildOf(Transform other)
@@ -426,9 +420,8 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Return = 13, Escape = 27, Space = 32, LeftBracket = 91, RightBracket = 93,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift = 303, LeftShift = 304, Mouse0 = 323, Mouse1, Mouse2
+        None = 0, LeftBracket = 91, RightBracket = 93, F6 = 287, F7, F8, F9,
+        RightShift = 303, LeftShift = 304, Mouse0 = 323
     }
 
     public static class Resources

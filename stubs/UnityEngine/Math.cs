@@ -13,8 +13,6 @@ namespace UnityEngine
         }
 
         public static Vector2 zero => new(0f, 0f);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) < 9.99999944E-11f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public override bool Equals(object o) => o is Vector2 v && x == v.x && y == v.y;
         public override int GetHashCode() => (x, y).GetHashCode();
     }
@@ -50,7 +48,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -59,7 +56,6 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
 
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Min(Vector3 a, Vector3 b) => new(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
@@ -98,13 +94,7 @@ namespace UnityEngine
         }
 
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
-
-        public Quaternion normalized
-        {
-            get { float m = Mathf.Sqrt(x * x + y * y + z * z + w * w); return new(x / m, y / m, z / m, w / m); }
-        }
 
         public Vector3 eulerAngles
         {
@@ -194,20 +184,8 @@ namespace UnityEngine
             this.center = center; extents = size * 0.5f;
         }
 
-        public Vector3 size
-        {
-            get => extents * 2f;
-            set => extents = value * 0.5f;
-        }
-
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
-
-        public void Encapsulate(Vector3 p)
-        {
-            Vector3 lo = Vector3.Min(min, p), hi = Vector3.Max(max, p);
-            center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f;
-        }
     }
 
     public static class Mathf
@@ -217,6 +195,7 @@ namespace UnityEngine
         public static float Abs(float f) => System.Math.Abs(f);
         public static float Min(float a, float b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
+        public static int Max(int a, int b) => a > b ? a : b;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
@@ -226,7 +205,6 @@ namespace UnityEngine
         public static float Sin(float f) => System.MathF.Sin(f);
         public static float Cos(float f) => System.MathF.Cos(f);
         public static float Atan2(float y, float x) => System.MathF.Atan2(y, x);
-        public static float Asin(float f) => System.MathF.Asin(f);
         public static float Repeat(float t, float length) => Clamp(t - System.MathF.Floor(t / length) * length, 0f, length);
 
         public static float DeltaAngle(float current, float target)

@@ -3,21 +3,18 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public struct RaycastHit
     {
         public Collider collider { get; set; }
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Transform transform => collider?.transform;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
 
         // Ray with a unit world direction; distance in world units. Shapes override it.
         internal virtual bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
@@ -39,7 +36,6 @@ namespace UnityEngine
             Vector3 p = transform.InverseTransformPoint(origin) - center, d = transform.InverseTransformVector(direction);
             float[] o = { p.x, p.y, p.z }, dir = { d.x, d.y, d.z }, half = { size.x * 0.5f, size.y * 0.5f, size.z * 0.5f };
             float near = float.NegativeInfinity, far = float.PositiveInfinity;
-            var normal = new float[3];
             for (int i = 0; i < 3; i++)
             {
                 if (Mathf.Abs(dir[i]) < 1e-9f)
@@ -49,12 +45,7 @@ namespace UnityEngine
                 }
                 float t1 = (-half[i] - o[i]) / dir[i], t2 = (half[i] - o[i]) / dir[i];
                 if (t1 > t2) (t1, t2) = (t2, t1);
-                if (t1 > near)
-                {
-                    near = t1;
-                    normal = new float[3];
-                    normal[i] = dir[i] > 0f ? -1f : 1f;
-                }
+                near = Mathf.Max(near, t1);
                 far = Mathf.Min(far, t2);
             }
             // A ray starting inside the box does not hit it, as in Unity.
@@ -63,7 +54,6 @@ namespace UnityEngine
             {
                 collider = this,
                 point = transform.TransformPoint(p + d * near + center),
-                normal = transform.TransformDirection(new Vector3(normal[0], normal[1], normal[2])),
                 distance = near,
             };
             return true;
@@ -84,7 +74,6 @@ namespace UnityEngine
             foreach (BoxCollider c in Object.FindObjectsOfType<BoxCollider>())
             {
                 if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                if (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
                 if (c.Raycast(origin, dir, maxDistance, out RaycastHit hit)) hits.Add(hit);
             }
             return hits.ToArray();

@@ -7,18 +7,18 @@ using StbImageSharp;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { On = 1, ShadowsOnly = 3 }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum RenderTextureFormat { ARGB32 }
-    public enum LightType { Spot, Directional, Point }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum LightType { Point = 2 }
+    public enum CameraClearFlags { Skybox = 1, Depth = 3 }
+    public enum PrimitiveType { Cube = 3, Quad = 5 }
 
     public class Mesh : Object
     {
@@ -29,7 +29,7 @@ namespace UnityEngine
         public Vector3[] vertices => (Vector3[])_vertices.Clone();
         public Vector3[] normals => (Vector3[])_normals.Clone();
         public Vector2[] uv => (Vector2[])_uv.Clone();
-        public Bounds bounds { get; set; }
+        public Bounds bounds { get; private set; }
 
         public int subMeshCount
         {
@@ -122,15 +122,15 @@ namespace UnityEngine
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
         private readonly HashSet<string> _keywords = new HashSet<string>();
 
-        public Shader shader { get; set; }
+        private readonly Shader _shader;
 
         public Material(Shader shader)
         {
-            this.shader = shader;
+            _shader = shader;
             if (HasProperty("_Color")) SetColor("_Color", Color.white);
         }
 
-        public bool HasProperty(string name) => shader != null && shader.properties.Contains(name);
+        public bool HasProperty(string name) => _shader != null && _shader.properties.Contains(name);
         public void SetColor(string name, Color value) => _properties[name] = value;
         public Color GetColor(string name) => Get<Color>(name);
         public void SetFloat(string name, float value) => _properties[name] = value;
@@ -139,7 +139,6 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureOffset { get => Get<Vector2>("_MainTex_Offset"); set => _properties["_MainTex_Offset"] = value; }
 
@@ -170,8 +169,6 @@ namespace UnityEngine
 
         public void SetPixels(Color[] colors) => colors.CopyTo(_pixels, 0);
 
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -198,15 +195,10 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
-            this.format = format;
         }
 
         public bool Create() => true;
@@ -253,7 +245,6 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             bool cube = type == PrimitiveType.Cube;
-            if (!cube && type != PrimitiveType.Quad) throw new NotSupportedException("The stand-in makes only Cube and Quad primitives.");
             var verts = new List<Vector3>();
             var uvs = new List<Vector2>();
             var norms = new List<Vector3>();
