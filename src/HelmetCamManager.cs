@@ -528,7 +528,7 @@ namespace TruckHelmetCams
                 targetFps = UnlockState.GetEffectiveCamLevel(players[_currentIndex], players);
             }
 
-            // Level 0 = default monitor FPS; Lv1 = lowest bump, Lv5 = max refresh (only if upgrade active).
+            // Level 0 = 5 fps; Lv1 = lowest bump, Lv5 = max refresh (only if upgrade active).
             int fpsThisFrame = Plugin.ScaleQualityWithLevel.Value && Plugin.UnlockModeConfig.Value != UnlockMode.Free
                 ? (5 + (targetFps * 5))
                 : Mathf.Clamp(Plugin.RefreshFps.Value, 5, 60);
@@ -548,7 +548,8 @@ namespace TruckHelmetCams
 
             bool tvUnlocked = UnlockState.IsTvUnlocked(players);
             bool selectedHasCam = tvUnlocked && UnlockState.HasHelmetCam(target, players);
-            bool showLiveScreen = selectedHasCam;
+            // Quad view shows every player with a cam, so it needs only an unlocked TV.
+            bool showLiveScreen = Plugin.QuadViewMode.Value ? tvUnlocked : selectedHasCam;
 
             // With the live screen disabled, the darker offline quad just behind it shows through.
             if (_screenRenderer != null) _screenRenderer.enabled = showLiveScreen;
@@ -567,7 +568,7 @@ namespace TruckHelmetCams
                     _centerStatusText.enabled = true;
                     _centerStatusText.text = Plugin.UnlockModeConfig.Value == UnlockMode.AllMembersUnlocked ? "TV OFFLINE\nALL MEMBERS NEED HELMET CAM UPGRADE" : "TV OFFLINE\nBUY HELMET CAM UPGRADE IN SHOP";
                 }
-                else if (!selectedHasCam)
+                else if (!showLiveScreen)
                 {
                     _centerStatusText.enabled = true;
                     string pname = string.IsNullOrEmpty(target.playerName) ? $"PLAYER {_currentIndex + 1}" : target.playerName;
@@ -651,6 +652,13 @@ namespace TruckHelmetCams
             // Overwrites the per-player label set earlier in Update.
             if (_labelText != null && _labelText.enabled)
                 _labelText.text = $"QUAD VIEW ({camPlayers.Count}/4)";
+
+            // A camera clears only its own viewport, so the whole texture is cleared first; else a
+            // quarter with no player, and the empty parts of depth-only quarters, keep old frames.
+            RenderTexture previousActive = RenderTexture.active;
+            RenderTexture.active = _renderTexture;
+            GL.Clear(true, true, mainCam.backgroundColor);
+            RenderTexture.active = previousActive;
 
             // Viewport rects start at the bottom-left, so the order is top-left, top-right,
             // bottom-left, bottom-right.
@@ -924,8 +932,8 @@ namespace TruckHelmetCams
 
             // Only the first viewport clears fully; later quad viewports clear depth only.
             _helmetCam.cullingMask = mainCam.cullingMask;
-            // Only the first viewport clears the whole texture; later quad viewports clear depth
-            // only, so quadrants drawn earlier in the same frame are kept.
+            // The first viewport clears as the main camera does; later quad viewports clear depth
+            // only, on the texture RenderQuadView cleared, so quadrants drawn earlier are kept.
             _helmetCam.clearFlags = clearTarget ? mainCam.clearFlags : CameraClearFlags.Depth;
             _helmetCam.backgroundColor = mainCam.backgroundColor;
             _helmetCam.fieldOfView = fieldOfView;

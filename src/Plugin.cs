@@ -144,7 +144,8 @@ namespace TruckHelmetCams
                 "Play a brief 0.25s CRT static glitch burst when switching camera channels.");
             ShowPlayerLabel = Config.Bind("Display", "ShowPlayerLabel", true,
                 "Show camera index and player name overlay on the CRT screen.");
-            // 0 disables auto-cycling. Any positive value is the interval in seconds, up to 60.
+            // 0 disables auto-cycling. A value above 0.5 is the interval in seconds, up to 60; the
+            // manager does not cycle at 0.5 or below.
             AutoCycleSeconds = Config.Bind("Display", "AutoCycleSeconds", 0f,
                 new BepInEx.Configuration.ConfigDescription("Automatically switch to the next teammate every N seconds (0 = manual only).",
                     new BepInEx.Configuration.AcceptableValueRange<float>(0f, 60f)));

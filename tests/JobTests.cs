@@ -174,8 +174,12 @@ namespace TruckHelmetCams.Tests
             using var w = new World();
             Plugin.QuadViewMode.Value = true;
             w.Level();
-            w.Consume(w.Local);
             HelmetCamShopUpgrade.Upgrade.AddLevel(w.Teammate, 1);
+            w.Frames(3);
+            // The selected local player has no cam, and the teammate's is shown all the same.
+            Assert.Equal("QUAD VIEW (1/4)", w.Label);
+            Assert.Null(w.Status);
+            w.Consume(w.Local);
             w.Frames(2);
             Assert.Equal("QUAD VIEW (2/4)", w.Label);
             Assert.Equal(new[] { new Rect(0f, 0.5f, 0.5f, 0.5f), new Rect(0.5f, 0.5f, 0.5f, 0.5f) }, w.Renders.TakeLast(2).Select(r => r.rect));

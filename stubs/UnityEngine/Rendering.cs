@@ -201,8 +201,16 @@ namespace UnityEngine
             this.height = height;
         }
 
+        public static RenderTexture active { get; set; }
+
         public bool Create() => true;
         public void Release() { }
+    }
+
+    public static class GL
+    {
+        // The stand-in draws no pixels, so there is nothing to clear.
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
     }
 
     public class Light : Behaviour
