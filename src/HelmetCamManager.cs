@@ -425,8 +425,8 @@ namespace TruckHelmetCams
 
             // DEV: F7 = SHIFT+F7 team card, F7 alone = single-player card (ignores Team Mode).
             if (Plugin.EnableDevTestHotkeys.Value
-                && Plugin.DevCycleModeResetKey.Value != KeyCode.None
-                && Input.GetKeyDown(Plugin.DevCycleModeResetKey.Value))
+                && Plugin.DevSpawnUpgradeKey.Value != KeyCode.None
+                && Input.GetKeyDown(Plugin.DevSpawnUpgradeKey.Value))
             {
                 // Holding either Shift spawns the team box instead of the single box.
                 bool spawnTeam = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);

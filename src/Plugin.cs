@@ -62,7 +62,7 @@ namespace TruckHelmetCams
         internal static ConfigEntry<UnityEngine.KeyCode> SnapToCrosshairKey;
         internal static ConfigEntry<bool> EnableDevTestHotkeys;
         internal static ConfigEntry<UnityEngine.KeyCode> DevAddMoneyKey;
-        internal static ConfigEntry<UnityEngine.KeyCode> DevCycleModeResetKey;
+        internal static ConfigEntry<UnityEngine.KeyCode> DevSpawnUpgradeKey;
         internal static ConfigEntry<UnityEngine.KeyCode> DevSpawnPreviewCamKey;
         internal static ConfigEntry<bool> ShowPlayerLabel;
         internal static ConfigEntry<float> OffsetX;
@@ -181,9 +181,7 @@ namespace TruckHelmetCams
                 "Enable developer test hotkeys (F6 add money, F7/Shift+F7 spawn upgrade box, F9 head cam preview).");
             DevAddMoneyKey = Config.Bind("Hotkeys", "DevAddMoneyKey", UnityEngine.KeyCode.F6,
                 "Dev hotkey: add +$10K run currency to test purchasing.");
-            // The saved key is "DevSpawnUpgradeKey", not the field name. Renaming that string
-            // would drop users' saved binding back to F7.
-            DevCycleModeResetKey = Config.Bind("Hotkeys", "DevSpawnUpgradeKey", UnityEngine.KeyCode.F7,
+            DevSpawnUpgradeKey = Config.Bind("Hotkeys", "DevSpawnUpgradeKey", UnityEngine.KeyCode.F7,
                 "Dev hotkey: spawn a physical Helmet Cam Upgrade Box (Shift+F7 for Team box).");
             DevSpawnPreviewCamKey = Config.Bind("Hotkeys", "DevSpawnPreviewCamKey", UnityEngine.KeyCode.F9,
                 "Dev hotkey: spawn/move a 3D strapped helmet cam preview right in front of you to inspect it.");
