@@ -521,16 +521,16 @@ namespace TruckHelmetCams
                 _recText.enabled = showScreen && Plugin.ShowPlayerLabel.Value && (Mathf.FloorToInt(_blinkTimer * 2f) % 2 == 0);
             }
 
-            int targetFps = 1;
+            int targetLevel = 1;
             // If the index is out of range or the slot is null, level 1 is used for the rate.
             if (_currentIndex >= 0 && _currentIndex < players.Count && players[_currentIndex] != null)
             {
-                targetFps = UnlockState.GetEffectiveCamLevel(players[_currentIndex], players);
+                targetLevel = UnlockState.GetEffectiveCamLevel(players[_currentIndex], players);
             }
 
             // Level 0 = 5 fps; Lv1 = lowest bump, Lv5 = max refresh (only if upgrade active).
             int fpsThisFrame = Plugin.ScaleQualityWithLevel.Value && Plugin.UnlockModeConfig.Value != UnlockMode.Free
-                ? (5 + (targetFps * 5))
+                ? (5 + (targetLevel * 5))
                 : Mathf.Clamp(Plugin.RefreshFps.Value, 5, 60);
             // Refresh interval in seconds. With level scaling, level 0 gives 5 fps (0.2 s), level
             // 1 gives 10 fps (0.1 s), level 5 gives 30 fps (about 0.033 s).
@@ -588,7 +588,7 @@ namespace TruckHelmetCams
                     string pname = string.IsNullOrEmpty(target.playerName) ? $"PLAYER {_currentIndex + 1}" : target.playerName;
                     // Level 5 or above shows [MAX]; level 3 shows [L3].
                     string lvl = Plugin.ScaleQualityWithLevel.Value && Plugin.UnlockModeConfig.Value != UnlockMode.Free
-                        ? (targetFps >= 5 ? " [MAX]" : $" [L{targetFps}]")
+                        ? (targetLevel >= 5 ? " [MAX]" : $" [L{targetLevel}]")
                         : "";
                     _labelText.text = $"CAM {_currentIndex + 1}/{players.Count} {pname}{lvl}";
                 }
