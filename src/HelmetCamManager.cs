@@ -180,13 +180,12 @@ namespace TruckHelmetCams
             }
 
             _anchorTransform = anchor;
-            GameObject loadedModel = ObjModelLoader.LoadEmbeddedMonitor("TruckHelmetCamCRT");
-            if (loadedModel == null)
+            _monitorRoot = ObjModelLoader.LoadEmbeddedMonitor("TruckHelmetCamCRT");
+            if (_monitorRoot == null)
             {
                 Plugin.Log.LogError("Failed to load embedded truck_crt_monitor.obj.");
                 return;
             }
-            _monitorRoot = loadedModel;
             // With worldPositionStays false, the placement offsets below are local to the anchor.
             _monitorRoot.transform.SetParent(anchor, false);
 
@@ -698,16 +697,14 @@ namespace TruckHelmetCams
                 }
 
                 // Anchor on visual skeleton top-head transform, falling back to the top-head attach point.
-                string headTopPath = HeadTopRigPath;
                 // The full rig path is tried first; the top-head attach point is used if the path
                 // is not found.
-                Transform mountTransform = player.playerAvatarVisuals?.transform.Find(headTopPath);
-                if (mountTransform == null)
+                Transform mount = player.playerAvatarVisuals?.transform.Find(HeadTopRigPath);
+                if (mount == null)
                 {
-                    mountTransform = player.playerAvatarVisuals?.attachPointTopHeadMiddle;
+                    mount = player.playerAvatarVisuals?.attachPointTopHeadMiddle;
                 }
 
-                Transform mount = mountTransform;
                 // Players with no usable mount get no prop this pass; they are tried again on the
                 // next sync.
                 if (mount == null) continue;
@@ -808,9 +805,8 @@ namespace TruckHelmetCams
             try
             {
                 // Cast from center of camera along forward. Range plenty for truck interior.
-                int layerMask = Physics.AllLayers;
                 // RaycastAll returns hits in no set order, so they are sorted nearest first below.
-                RaycastHit[] hits = Physics.RaycastAll(mainCam.transform.position, mainCam.transform.forward, 8f, layerMask, QueryTriggerInteraction.Ignore);
+                RaycastHit[] hits = Physics.RaycastAll(mainCam.transform.position, mainCam.transform.forward, 8f, Physics.AllLayers, QueryTriggerInteraction.Ignore);
 
                 Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
 

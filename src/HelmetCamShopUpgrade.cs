@@ -406,8 +406,7 @@ internal static class HelmetCamShopUpgrade
         if (item == null) return null;
         try
         {
-            var box = Items.SpawnItem(item, pos, rot);
-            return box;
+            return Items.SpawnItem(item, pos, rot);
         }
         catch (Exception ex)
         {
