@@ -314,8 +314,8 @@ namespace TruckHelmetCams
         {
             if (TruckScreenText.instance != null)
             {
-                TMPro.TMP_Text custom = TruckScreenText.instance.GetComponentInChildren<TMPro.TMP_Text>(true);
-                if (custom != null && custom.font != null) return custom.font;
+                TMPro.TMP_Text screenText = TruckScreenText.instance.GetComponentInChildren<TMPro.TMP_Text>(true);
+                if (screenText != null && screenText.font != null) return screenText.font;
             }
 
             TMPro.TextMeshPro any = UnityEngine.Object.FindObjectOfType<TMPro.TextMeshPro>();

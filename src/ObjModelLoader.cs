@@ -217,15 +217,15 @@ namespace TruckHelmetCams
                         }
                         break;
                     case "ke":
-                        if (cur != null && parts.Length >= 4 && TryColor(parts, out var emImm))
+                        if (cur != null && parts.Length >= 4 && TryColor(parts, out var emission))
                         {
                             // Any channel above 0.01 counts as emissive. The emission is doubled,
                             // so a Ke of 0.5 gives 1.0.
-                            if (emImm.r > 0.01f || emImm.g > 0.01f || emImm.b > 0.01f)
+                            if (emission.r > 0.01f || emission.g > 0.01f || emission.b > 0.01f)
                             {
                                 isEmissive = true;
                                 cur.EnableKeyword("_EMISSION");
-                                if (cur.HasProperty("_EmissionColor")) cur.SetColor("_EmissionColor", emImm * 2f);
+                                if (cur.HasProperty("_EmissionColor")) cur.SetColor("_EmissionColor", emission * 2f);
                             }
                         }
                         break;
