@@ -12,8 +12,6 @@ namespace TruckHelmetCams
     [BepInDependency("REPOLib")]
     public class Plugin : BaseUnityPlugin
     {
-        public Plugin() { }
-
         /// <summary>
         /// Also used as the Harmony instance id, so UnpatchSelf removes only these patches. BepInEx
         /// names the config file after this GUID, so changing it orphans users' saved settings.
